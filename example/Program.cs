@@ -1,0 +1,41 @@
+// The start: does the host's part. Reads one call a line from standard input, drives the engine's frames,
+// prints the callbacks, and exits once input has ended and no coroutine runs.
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using UnityEngine;
+
+AppUpdateAndDownloader app = AppUpdateAndDownloader.Instance;
+app.OnProgress = value => Console.WriteLine("OnProgress " + value);
+app.OnComplete = name => Console.WriteLine("OnComplete " + name);
+app.OnFail = name => Console.WriteLine("OnFail " + name);
+app.OnNoUpdate = () => Console.WriteLine("OnNoUpdate");
+
+BlockingCollection<string> lines = new BlockingCollection<string>();
+new Thread(() =>
+{
+    string line;
+    while ((line = Console.ReadLine()) != null) lines.Add(line);
+    lines.CompleteAdding();
+}) { IsBackground = true }.Start();
+
+bool running = false;
+while (running || !lines.IsCompleted)
+{
+    if (lines.TryTake(out string line))
+    {
+        string[] words = line.Trim().Split(' ');
+        int version = words.Length > 2 ? int.Parse(words[2]) : -1;
+        switch (words[0])
+        {
+            case "init": app.InitGame(); break;
+            case "luaframework": app.UpdateLuaframework(words.Length > 1 ? int.Parse(words[1]) : -1); break;
+            case "installed": Console.WriteLine(app.IsAppIsInstalled(words[1])); break;
+            case "delete": app.DeleteApp(words[1]); break;
+            case "": break;
+            default: Console.WriteLine("unknown call: " + line); break;
+        }
+    }
+    running = Coroutine.RunFrame();
+    Thread.Sleep(5);
+}
