@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using LuaInterface;
 using UnityEngine;
 
 AppUpdateAndDownloader app = AppUpdateAndDownloader.Instance;
@@ -10,6 +11,9 @@ app.OnProgress = value => Console.WriteLine("OnProgress " + value);
 app.OnComplete = name => Console.WriteLine("OnComplete " + name);
 app.OnFail = name => Console.WriteLine("OnFail " + name);
 app.OnNoUpdate = () => Console.WriteLine("OnNoUpdate");
+
+LuaState lua = new LuaState();
+UnityEngine_UI_Slider_SliderEventWrap.Register(lua);
 
 BlockingCollection<string> lines = new BlockingCollection<string>();
 new Thread(() =>
@@ -25,13 +29,17 @@ while (running || !lines.IsCompleted)
     if (lines.TryTake(out string line))
     {
         string[] words = line.Trim().Split(' ');
-        int version = words.Length > 2 ? int.Parse(words[2]) : -1;
+        int Version(int at) => words.Length > at ? int.Parse(words[at]) : -1;
         switch (words[0])
         {
             case "init": app.InitGame(); break;
-            case "luaframework": app.UpdateLuaframework(words.Length > 1 ? int.Parse(words[1]) : -1); break;
+            case "luaframework": app.UpdateLuaframework(Version(1)); break;
             case "installed": Console.WriteLine(app.IsAppIsInstalled(words[1])); break;
             case "delete": app.DeleteApp(words[1]); break;
+            case "lua":
+                try { lua.DoString(line.Trim().Substring(4)); }
+                catch (Exception e) { Console.WriteLine(e.Message); }
+                break;
             case "": break;
             default: Console.WriteLine("unknown call: " + line); break;
         }
