@@ -36,6 +36,13 @@ while (running || !lines.IsCompleted)
             case "luaframework": app.UpdateLuaframework(Version(1)); break;
             case "installed": Console.WriteLine(app.IsAppIsInstalled(words[1])); break;
             case "delete": app.DeleteApp(words[1]); break;
+            case "update": app.UpdateGame(words[1], Version(2)); break;
+            case "download": app.DownloadSonApp(words[1], Version(2)); break;
+            case "file":
+                app.DownloadAFile(words[1], words[2], value => Console.WriteLine("file progress " + value),
+                    () => Console.WriteLine("file complete"), () => Console.WriteLine("file fail"), words.Length > 3 && words[3] == "resume");
+                break;
+            case "cancel": app.CancelDownload(); break;
             case "lua":
                 try { lua.DoString(line.Trim().Substring(4)); }
                 catch (Exception e) { Console.WriteLine(e.Message); }

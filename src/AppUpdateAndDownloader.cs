@@ -541,7 +541,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                         do
                         {
                             yield return new WaitForEndOfFrame();
-                            yield return _DownLoad(fileUrl, localfile);
+                            yield return _DownLoad(fileUrl, localfile, null, null, null, false, true);
                         }
                         while (_isError);
                     }
@@ -732,7 +732,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         _fs = null;
         try
         {
-            if (!_request.isDone || _request.responseCode != 200)
+            if (!_request.isDone || (_request.responseCode != 200 && _request.responseCode != 206))
             {
                 _request.Dispose();
                 _isDownloading = false;

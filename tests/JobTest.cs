@@ -28,11 +28,11 @@ public abstract class JobTest
         app.OnNoUpdate = () => calls.Add("OnNoUpdate");
     }
 
-    /// <summary>Drives the frames until no coroutine runs.</summary>
-    protected static void RunFrames()
+    /// <summary>Drives the frames until no coroutine runs, or until the condition holds.</summary>
+    protected static void RunFrames(Func<bool> until = null)
     {
         DateTime end = DateTime.UtcNow.AddSeconds(30);
-        while (Coroutine.RunFrame())
+        while (Coroutine.RunFrame() && (until == null || !until()))
         {
             Assert.True(DateTime.UtcNow < end, "coroutines still run");
             Thread.Sleep(1);
