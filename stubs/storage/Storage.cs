@@ -43,13 +43,13 @@ public static class Storage
         string file = Path.Combine(folder, name);
         try
         {
-            if (at < 0 || !File.Exists(file))
+            byte[] bytes = at < 0 || !File.Exists(file) ? null : File.ReadAllBytes(file);
+            if (bytes == null)
             {
                 response.StatusCode = 404;
             }
             else if (url.Length > 1 && url[1].Contains("alt=media"))
             {
-                byte[] bytes = File.ReadAllBytes(file);
                 int from = 0;
                 string range = context.Request.Headers["Range"];
                 if (range != null)
@@ -62,7 +62,6 @@ public static class Storage
             }
             else
             {
-                byte[] bytes = File.ReadAllBytes(file);
                 JsonSerializer.Serialize(response.OutputStream,
                     new { name, size = bytes.Length, md5Hash = Convert.ToBase64String(MD5.HashData(bytes)) });
             }
