@@ -399,6 +399,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     do
                     {
                         yield return _DownLoad(fileUrl, localfile);
+                        if (_isError)
+                        {
+                            yield break;
+                        }
                     }
                     while (_isError);
                     if (OnProgress != null)
@@ -496,6 +500,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             {
                 Debug.LogError("AppUpdateAndDownload>> 下载失败:" + listUrl);
                 isFail = true;
+                www.Dispose();
+                if (OnFail != null)
+                {
+                    OnFail(_currentSonApp);
+                }
+                yield break;
             }
             www.Dispose();
             yield return new WaitForEndOfFrame();
@@ -542,6 +552,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                         {
                             yield return new WaitForEndOfFrame();
                             yield return _DownLoad(fileUrl, localfile, null, null, null, false, true);
+                            if (_isError)
+                            {
+                                yield break;
+                            }
                         }
                         while (_isError);
                     }
@@ -700,7 +714,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             {
                 if (_totalSize > _fs.Length)
                 {
-                    _request.SetRequestHeader("Range", "bytes = " + _fs.Length + "-");
+                    _request.SetRequestHeader("Range", "bytes=" + _fs.Length + "-");
                 }
                 else if (_totalSize < _fs.Length)
                 {
@@ -734,10 +748,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         {
             if (!_request.isDone || (_request.responseCode != 200 && _request.responseCode != 206))
             {
-                _request.Dispose();
                 _isDownloading = false;
                 _isError = true;
                 Debug.Log("Download Fail..." + _request.responseCode + "   " + fileUrl + "   " + localUrl);
+                _request.Dispose();
                 if (File.Exists(tempLocalUrl))
                 {
                     File.Delete(tempLocalUrl);
@@ -833,6 +847,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                 {
                     File.Delete(localUrl);
                 }
+                isFail = false;//下载时报告失败
             }
             request.Dispose();
             yield return new WaitForEndOfFrame();

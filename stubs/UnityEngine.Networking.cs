@@ -39,12 +39,14 @@ namespace UnityEngine.Networking
         readonly HttpRequestMessage message;
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         Task task;
-        bool stopped;
+        bool stopped, disposed;
+        long code;
 
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandler();
         public bool disposeDownloadHandlerOnDispose { get; set; }
-        public long responseCode { get; private set; }
-        public bool isDone { get { return task != null && task.IsCompleted; } }
+        // As in Unity, a disposed request can no longer be read.
+        public long responseCode { get { return disposed ? throw new ObjectDisposedException("UnityWebRequest") : code; } }
+        public bool isDone { get { return disposed ? throw new ObjectDisposedException("UnityWebRequest") : task != null && task.IsCompleted; } }
 
         UnityWebRequest(string url)
         {
@@ -75,7 +77,7 @@ namespace UnityEngine.Networking
                 lock (this)
                 {
                     if (stopped) return;
-                    responseCode = (long)response.StatusCode;
+                    code = (long)response.StatusCode;
                     downloadHandler.ContentLength((int)(response.Content.Headers.ContentLength ?? 0));
                 }
                 int read;
@@ -99,6 +101,6 @@ namespace UnityEngine.Networking
             cancel.Cancel();
         }
 
-        public void Dispose() { Abort(); }
+        public void Dispose() { Abort(); disposed = true; }
     }
 }

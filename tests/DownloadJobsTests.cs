@@ -82,22 +82,41 @@ public class DownloadJobsTests : JobTest, IDisposable
     }
 
     [Fact]
-    public void UpdateGame_MissingList_FailsThenCompletes()
+    public void MissingListOrFile_IsReportedAndStops()
     {
         app.UpdateGame("nosuch", -1);
         RunFrames();
-        Assert.Equal(new[] { "OnFail nosuch", "OnComplete nosuch" }, calls);
+        app.DownloadSonApp("nosuch", -1);
+        RunFrames();
+        Assert.Equal(new[] { "OnFail nosuch", "OnComplete nosuch", "OnFail nosuch" }, calls);
+        Publish("hall", ("hall/gone.txt", "g"));
+        File.Delete(version + "hall/gone.txt");
+        calls.Clear();
+        app.DownloadSonApp("hall", -1);
+        RunFrames();
+        app.UpdateGame("hall", -1);
+        RunFrames();
+        Assert.Equal(new[] { "OnFail hall", "OnFail hall" }, calls);
+        Assert.False(File.Exists(persistent + "/hall/gone.txt"));
     }
 
     [Fact]
-    public void DownloadAFile_FetchesOneFile()
+    public void DownloadAFile_FetchesOneFile_OrReportsItMissing()
     {
         Write(version + "notice.txt", "notice");
-        bool complete = false;
-        app.DownloadAFile(AppConst.wrapVersion + "/notice.txt", "notice.txt", null, () => complete = true);
+        string result = null;
+        app.DownloadAFile(AppConst.wrapVersion + "/notice.txt", "notice.txt", null, () => result = "complete", () => result = "fail");
         RunFrames();
-        Assert.True(complete);
+        Assert.Equal("complete", result);
         Assert.Equal("notice", File.ReadAllText(persistent + "/notice.txt"));
+        foreach (bool resume in new[] { false, true })
+        {
+            Write(persistent + "/nosuch.txt", "partial");
+            result = null;
+            app.DownloadAFile(AppConst.wrapVersion + "/nosuch.txt", "nosuch.txt", null, () => result = "complete", () => result = "fail", resume);
+            RunFrames();
+            Assert.Equal("fail", result);
+        }
     }
 
     [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for Firebase Storage (can't be had here): serves a folder on 127.0.0.1 as the project asks for it.
-// GET /v0/b/<bucket>/o/<path, its / as %2F>?alt=media answers the file's bytes (a Range "bytes = N-" gets 206
-// and the rest); without alt=media, JSON metadata (name, size, md5Hash); 404 for a file it lacks.
+// GET /v0/b/<bucket>/o/<path, its / as %2F>?alt=media answers the file's bytes (a Range "bytes=N-" gets 206
+// and the rest; a Range of another form is ignored); without alt=media, JSON metadata (name, size, md5Hash); 404 for a file it lacks.
 // Usage: dotnet run --project stubs/storage -- <folder> <port>
 using System;
 using System.IO;
@@ -52,9 +52,8 @@ public static class Storage
             {
                 int from = 0;
                 string range = context.Request.Headers["Range"];
-                if (range != null)
+                if (range != null && range.StartsWith("bytes=") && int.TryParse(range.Substring(6).TrimEnd('-'), out from))
                 {
-                    from = int.Parse(range.Replace(" ", "").Replace("bytes=", "").TrimEnd('-'));
                     response.StatusCode = 206;
                 }
                 response.ContentLength64 = bytes.Length - from;
