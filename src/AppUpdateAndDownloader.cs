@@ -500,14 +500,16 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             {
                 Debug.LogError("AppUpdateAndDownload>> 下载失败:" + listUrl);
                 isFail = true;
-                www.Dispose();
+            }
+            www.Dispose();
+            if (isFail)
+            {
                 if (OnFail != null)
                 {
                     OnFail(_currentSonApp);
                 }
                 yield break;
             }
-            www.Dispose();
             yield return new WaitForEndOfFrame();
         }
         while (isFail);

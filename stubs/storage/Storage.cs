@@ -1,6 +1,7 @@
 // Stand-in for Firebase Storage (can't be had here): serves a folder on 127.0.0.1 as the project asks for it.
 // GET /v0/b/<bucket>/o/<path, its / as %2F>?alt=media answers the file's bytes (a Range "bytes=N-" gets 206
-// and the rest; a Range of another form is ignored); without alt=media, JSON metadata (name, size, md5Hash); 404 for a file it lacks.
+// and the rest; a Range of another form is ignored); without alt=media, JSON metadata (name, size, md5Hash);
+// 404 for a file it lacks.
 // Usage: dotnet run --project stubs/storage -- <folder> <port>
 using System;
 using System.IO;
