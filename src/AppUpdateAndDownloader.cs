@@ -407,7 +407,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     while (_isError);
                     if (OnProgress != null)
                     {
-                        OnProgress((float)i/ (float)len);
+                        OnProgress((float)i / len);
                     }
                 }
             }
@@ -563,7 +563,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     }
                     if (OnProgress != null)
                     {
-                        OnProgress((float)i/ (float)len);
+                        OnProgress((float)i / len);
                     }
                 }
                 File.WriteAllLines(Application.persistentDataPath + "/" + _currentSonApp + ".txt", files);
@@ -878,13 +878,13 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             _fs = fs;
             _length = fs.Length;
             _tempLen = _length;
-            fs.Seek(_length, System.IO.SeekOrigin.Begin);
+            fs.Seek(_length, SeekOrigin.Begin);
         }
         protected override float GetProgress()
         {
             if (_total == 0) return 0;
             if (_length > _total) { return 0; }
-            return (float)_length / (float)_total;
+            return (float)_length / _total;
         }
         protected override bool ReceiveData(byte[] bytes, int dataLength)
         {
