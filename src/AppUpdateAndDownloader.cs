@@ -322,9 +322,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     continue;
                 }
                 string[] keyValue = oldLines[i].Split('|');
-                string k = keyValue[0];
-                string v = keyValue[1];
-                oldFileKV[k] = v;
+                oldFileKV[keyValue[0]] = keyValue[1];
             }
             oldLines = null;
         }
@@ -711,7 +709,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             string url = GetRealWebURL() + fileUrl + "?alt=media";
             _request = UnityWebRequest.Get(url);
             _request.disposeDownloadHandlerOnDispose = true;
-            CustomDownLoadHandler handler = null;
             if (continueDownload)
             {
                 if (_totalSize > _fs.Length)
@@ -726,7 +723,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                     }
                 }
             }
-            handler = new CustomDownLoadHandler(_fs, new byte[1024], 0);
+            CustomDownLoadHandler handler = new CustomDownLoadHandler(_fs, new byte[1024], 0);
             handler.onProgressAction = loadProgress;
             _request.downloadHandler = handler;
             _request.Send();
