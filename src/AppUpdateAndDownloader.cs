@@ -859,7 +859,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         private long _length;
         private long _total;
         public Action<float> onProgressAction;
-        private long _tempLen = 0;
+        private long _startLength = 0;
         public CustomDownLoadHandler()
         {
 
@@ -874,7 +874,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             _total = totalSize;
             _fs = fs;
             _length = fs.Length;
-            _tempLen = _length;
+            _startLength = _length;
             fs.Seek(_length, SeekOrigin.Begin);
         }
         protected override float GetProgress()
@@ -902,7 +902,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         }
         protected override void ReceiveContentLength(int contentLength)
         {
-            _total = _tempLen + contentLength;
+            _total = _startLength + contentLength;
         }
     }
 }
