@@ -347,7 +347,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
         www.Dispose();
         Array.Reverse(files);
 
-        List<string> _updateFiles = new List<string>();
+        List<string> updateFiles = new List<string>();
         bool haveUpdate = false;
         if (files != null && files.Length > 0)
         {
@@ -362,7 +362,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
                 string[] keyValue = files[i].Split('|');
                 string f = keyValue[0];
                 string localfile = (dataPath + f).Trim();
-                _updateFiles.Add(localfile);
+                updateFiles.Add(localfile);
                 string path = Path.GetDirectoryName(localfile);
                 if (!Directory.Exists(path))
                 {
@@ -411,9 +411,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             }
         }
         yield return new WaitForEndOfFrame();
-        for (int i = 0; i < _updateFiles.Count; i++)
+        for (int i = 0; i < updateFiles.Count; i++)
         {
-            string localfile = _updateFiles[i];
+            string localfile = updateFiles[i];
             if (File.Exists(localfile + "_"))
             {
                 if (File.Exists(localfile))
@@ -424,8 +424,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
             }
         }
         yield return new WaitForEndOfFrame();
-        _updateFiles.Clear();
-        _updateFiles = null;
+        updateFiles.Clear();
+        updateFiles = null;
         yield return new WaitForEndOfFrame();
         File.WriteAllLines(localConfig, files);
         oldFileKV.Clear();
